@@ -23,9 +23,9 @@ namespace AutoUpdate.Tests
             return output;
         }
 
-        private static string Executable(string folder, string name, string source)
+        private static string Executable(string folder, string source)
         {
-            var path = Path.Combine(Temp, folder, name);
+            var path = Path.Combine(Temp, folder, "App");
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.Copy(source, path);
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserExecute);
@@ -39,7 +39,7 @@ namespace AutoUpdate.Tests
             File.WriteAllText(package, "");
             var script = Path.Combine(Temp, "app.txt");
             File.WriteAllText(script, "#!/bin/sh\necho app relaunched\n");
-            var app = Executable("app", "App", script);
+            var app = Executable("app", script);
 
             var output = Run("--INPUT", $"\"{package}\"", "--current-exe", app);
 
@@ -49,8 +49,8 @@ namespace AutoUpdate.Tests
         [Fact]
         public void WaitsOnlyForProcessOfSameExecutable()
         {
-            var app = Process.Start(Executable("a", "App", "/bin/sleep"), "3");
-            var sameName = Process.Start(Executable("b", "App", "/bin/sleep"), "60");
+            var app = Process.Start(Executable("a", "/bin/sleep"), "3");
+            var sameName = Process.Start(Executable("b", "/bin/sleep"), "60");
 
             var output = Run("--input", Path.Combine(Temp, "none.msi"), "--current-exe", app.MainModule.FileName);
 
