@@ -53,13 +53,13 @@ namespace AutoUpdate
             if (currentExe != null)
             {
                 // Processes are found by bare name, for example "App" for "C:\App\App.exe", then
-                // filtered by full module path, so same-named copies from other folders are not
-                // waited for.
+                // filtered by full module path, ignoring case as Windows paths do, so same-named
+                // copies from other folders are not waited for.
                 foreach (var process in Process.GetProcessesByName(IO.Path.GetFileNameWithoutExtension(currentExe)))
                 {
                     try
                     {
-                        if (process.MainModule.FileName != null && process.MainModule.FileName.Equals(currentExe))
+                        if (process.MainModule.FileName != null && process.MainModule.FileName.Equals(IO.Path.GetFullPath(currentExe), StringComparison.OrdinalIgnoreCase))
                         {
                             Console.WriteLine("Waiting for application process to exit...");
                             process.WaitForExit();
@@ -99,7 +99,8 @@ namespace AutoUpdate
             {
                 FileName = currentExe,
             };
-            Process.Start(psi);
+            if (currentExe != null)
+                Process.Start(psi);
         }
     }
 }

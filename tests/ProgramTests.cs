@@ -52,7 +52,8 @@ namespace AutoUpdate.Tests
             var app = Process.Start(Executable("a", "/bin/sleep"), "3");
             var sameName = Process.Start(Executable("b", "/bin/sleep"), "60");
 
-            var output = Run("--input", Path.Combine(Temp, "none.msi"), "--current-exe", app.MainModule.FileName);
+            var relative = Path.GetRelativePath(Environment.CurrentDirectory, app.MainModule.FileName);
+            var output = Run("--input", Path.Combine(Temp, "none.msi"), "--current-exe", relative);
 
             Assert.StartsWith("Waiting for application process to exit...\n", output);
             Assert.True(app.HasExited);
