@@ -1,7 +1,7 @@
 /*
  * Parses two command-line options naming an installer package and an executable, waits for any
  * running process started from that exact executable to exit, then runs msiexec on the package and
- * relaunches the executable once installation returns. Main passes the parsed values to Installa
+ * relaunches the executable once installation returns. Main passes the parsed values to Install
  * through static fields, so parsing must finish first.
  */
 using System;
@@ -45,10 +45,10 @@ namespace AutoUpdate
             }
 
             
-            Installa();
+            Install();
         }
         static int MaxRetries = 2;
-        private static void Installa()
+        private static void Install()
         {
             if (currentExe != null)
             {
